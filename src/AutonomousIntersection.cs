@@ -189,7 +189,7 @@ public class AutonomousIntersection : Intersection
                 }
                 else
                 {
-                    var collisions = Edge.FindCollisions(edge1, edge2);
+                    var collisions = new List<(Vector3, float)>(Edge.FindCollisions(edge1, edge2));
                     for (int k = 0; k < collisions.Count; k++)
                     {
                         (Vector3 position, float angle) = collisions[k];
@@ -384,7 +384,7 @@ public class AutonomousIntersection : Intersection
         VehicleController controller = driver.Controller;
         ConflictPoint.WindowInfo returnedInfo = conflictPoints[0].FindWindow(controller.CurrentSpeed, Time.time,
             MinConflictPointSpeed, Mathf.Min(intersectionPath.MaxSpeed, controller.MaxSpeed), controller,
-            driver.GetDistanceToWaypoint());
+            driver.GetDistanceToWaypoint(), 0);
 
         if (returnedInfo is ConflictPoint.WindowFoundInfo windowFoundInfo)
         {

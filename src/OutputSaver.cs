@@ -144,7 +144,7 @@ public class OutputSaver : IOutputSaver
             builder.AppendLine($"{unfinishedTotalPassageTime}");
         }
 
-        File.WriteAllText(basePath + @"\GeneralData.csv", builder.ToString());
+        File.WriteAllText(basePath + @"/GeneralData.csv", builder.ToString());
     }
 
     private void WriteVehiclePassageData(IReadOnlyList<VehiclePassage> vehiclePassageData, string basePath)
@@ -201,7 +201,7 @@ public class OutputSaver : IOutputSaver
             builder.AppendLine();
         }
 
-        File.WriteAllText(basePath + @"\VehiclePassages.csv", builder.ToString());
+        File.WriteAllText(basePath + @"/VehiclePassages.csv", builder.ToString());
     }
 
     private void WriteIntersectionsData(IReadOnlyList<IntersectionData> intersectionsData, string basePath)
@@ -269,7 +269,7 @@ public class OutputSaver : IOutputSaver
             builder.AppendLine($"{unfinishedTotalPassageTime}");
         }
 
-        File.WriteAllText(basePath + @"\IntersectionsData.csv", builder.ToString());
+        File.WriteAllText(basePath + @"/IntersectionsData.csv", builder.ToString());
     }
 
     private void WriteTrafficDensityData(IReadOnlyList<TrafficMeasurement> trafficDensityOverTime, string basePath)
@@ -287,6 +287,6 @@ public class OutputSaver : IOutputSaver
             builder.AppendLine($"{time}{separator}{density}{separator}{vehicleFinishes}");
         }
 
-        File.WriteAllText(basePath + @"\TrafficDensityOverTime.csv", builder.ToString());
+        File.WriteAllText(basePath + @"/TrafficDensityOverTime.csv", builder.ToString());
     }
 }

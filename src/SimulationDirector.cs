@@ -106,7 +106,7 @@ public class SimulationDirector : MonoBehaviour
             var outputSaver = new OutputSaver();
             outputSaver.WriteResults(statisticsCollector, uIManager.GetOutputFolderName());
             // Uses the folder the saver actually wrote to, which may be the timestamped fallback.
-            settings.SaveToFile(outputSaver.FolderName + @"\UISettings.json");
+            settings.SaveToFile(outputSaver.FolderName + @"/UISettings.json");
 
             // Intersection data must be gathered before this reset clears their state.
             ResetSimulation();

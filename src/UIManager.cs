@@ -362,7 +362,7 @@ public class UIManager : MonoBehaviour, IGeneratorInput, ISpawnDistributionInput
     public void OnSelectedMainRoadsTypeChanged(TMP_Dropdown dropdown)
     {
         // All type-specific fields are hidden first, and the selected case then shows only its
-        // own. The dropdown indices 0 to 2 must match the order of the dropdown's options.
+        // own. The dropdown indices 0 to 3 must match the order of the dropdown's options.
         mainRoadLaneCountInputField.gameObject.SetActive(false);
         oneWayMainRoadsToggle.gameObject.SetActive(false);
         verticalMainRoadsInputField.gameObject.SetActive(false);
@@ -385,6 +385,13 @@ public class UIManager : MonoBehaviour, IGeneratorInput, ISpawnDistributionInput
 
             case 2: // RANDOM
                 mainRoadsType = IGeneratorInput.MainRoadsType.Random;
+                mainRoadLaneCountInputField.gameObject.SetActive(true);
+                oneWayMainRoadsToggle.gameObject.SetActive(true);
+                mainRoadsCountInputField.gameObject.SetActive(true);
+                break;
+
+            case 3: // TURNING
+                mainRoadsType = IGeneratorInput.MainRoadsType.Turning;
                 mainRoadLaneCountInputField.gameObject.SetActive(true);
                 oneWayMainRoadsToggle.gameObject.SetActive(true);
                 mainRoadsCountInputField.gameObject.SetActive(true);

@@ -1,0 +1,7 @@
+public interface IOutputSaver
+{
+    /// <summary>
+    /// Writes the statistics of a run into the given folder.
+    /// </summary>
+    void WriteResults(IStatisticsCollector statisticsCollector, string outputFolderName);
+}

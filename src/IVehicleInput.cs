@@ -1,0 +1,5 @@
+public interface IVehicleInput
+{
+    int GetVehicleCount();
+    int GetTrafficSeed();
+}
