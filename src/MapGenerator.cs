@@ -335,27 +335,8 @@ public class MapGenerator : MonoBehaviour, IMapGenerator
             intersection.Place.Traffic = 0;
         }
 
-        float mainRoadSpawnProbability = spawnDistributionInput.GetMainRoadSpawns() / (spawnDistributionInput.GetMainRoadSpawns() + spawnDistributionInput.GetSideRoadSpawns());
-        float mainToMainSpawnProbability = spawnDistributionInput.GetMainToMainSpawns() / (spawnDistributionInput.GetMainToMainSpawns() + spawnDistributionInput.GetMainToSideSpawns());
-        float sideToMainSpawnProbability = spawnDistributionInput.GetSideToMainSpawns() / (spawnDistributionInput.GetSideToMainSpawns() + spawnDistributionInput.GetSideToSideSpawns());
-        if (startingMainRoadWaypoints.Count == 0)
-        {
-            mainRoadSpawnProbability = 0;
-        }
-        if (endingMainRoadWaypoints.Count == 0)
-        {
-            mainToMainSpawnProbability = 0;
-            sideToMainSpawnProbability = 0;
-        }
-        if (startingSideRoadWaypoints.Count == 0)
-        {
-            mainRoadSpawnProbability = 1;
-        }
-        if (endingSideRoadWaypoints.Count == 0)
-        {
-            mainToMainSpawnProbability = 1;
-            sideToMainSpawnProbability = 1;
-        }
+        (float mainRoadSpawnProbability, float mainToMainSpawnProbability, float sideToMainSpawnProbability) = SpawnManager.GetSpawnProbabilities(
+            spawnDistributionInput, startingMainRoadWaypoints, endingMainRoadWaypoints, startingSideRoadWaypoints, endingSideRoadWaypoints);
 
         AddTraffic(startingMainRoadWaypoints, mainRoadSpawnProbability, mainToMainSpawnProbability);
         AddTraffic(startingSideRoadWaypoints, 1 - mainRoadSpawnProbability, sideToMainSpawnProbability);

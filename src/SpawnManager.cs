@@ -169,45 +169,8 @@ public class SpawnManager : MonoBehaviour, ISpawnManager
         // Used if multiple simulations are ran after each other.
         ResetVehicles();
 
-        float mainSpawns = spawnDistributionInput.GetMainRoadSpawns();
-        float sideSpawns = spawnDistributionInput.GetSideRoadSpawns();
-        float total = mainSpawns + sideSpawns;
-        // Weights are turned into a probability. For example, 3 main and 1 side give 0.75. Two
-        // zero weights give NaN, and a NaN comparison is always false.
-        mainRoadSpawnProbability = mainSpawns / total;
-
-        float mainToMain = spawnDistributionInput.GetMainToMainSpawns();
-        float mainToSide = spawnDistributionInput.GetMainToSideSpawns();
-        total = mainToMain + mainToSide;
-        mainToMainSpawnProbability = mainToMain / total;
-
-        float sideToMain = spawnDistributionInput.GetSideToMainSpawns();
-        float sideToSide = spawnDistributionInput.GetSideToSideSpawns();
-        total = sideToMain + sideToSide;
-        sideToMainSpawnProbability = sideToMain / total;
-
-        // If no road nodes were found in graph.
-        if (startingMainRoadWaypoints.Count == 0)
-        {
-            mainRoadSpawnProbability = 0;
-        }
-        // If no road nodes buildings were found in graph.
-        if (endingMainRoadWaypoints.Count == 0)
-        {
-            mainToMainSpawnProbability = 0;
-            sideToMainSpawnProbability = 0;
-        }
-        // If no road nodes were found in graph.
-        if (startingSideRoadWaypoints.Count == 0)
-        {
-            mainRoadSpawnProbability = 1;
-        }
-        // If no road nodes buildings were found in graph.
-        if (endingSideRoadWaypoints.Count == 0)
-        {
-            mainToMainSpawnProbability = 1;
-            sideToMainSpawnProbability = 1;
-        }
+        (mainRoadSpawnProbability, mainToMainSpawnProbability, sideToMainSpawnProbability) = GetSpawnProbabilities(spawnDistributionInput,
+            startingMainRoadWaypoints, endingMainRoadWaypoints, startingSideRoadWaypoints, endingSideRoadWaypoints);
 
         // Update vehicle length of the inner mesh.
         var innerVehicleTransform = vehiclePrefab.GetComponentInChildren<MeshRenderer>().gameObject.transform;
@@ -244,6 +207,58 @@ public class SpawnManager : MonoBehaviour, ISpawnManager
         statisticsCollector.AddTrafficDensity(currentTrafficDensity, currentVehicleFinishes);
         StartCoroutine(CollectDensity());
     }
+    /// <summary>
+    /// Turns the spawn weights into the chance of a main road start and, for each start kind, the
+    /// chance of a main road end; a kind with no waypoints is never drawn. The map generator
+    /// weighs its intersections' traffic with the same chances.
+    /// </summary>
+    public static (float, float, float) GetSpawnProbabilities(ISpawnDistributionInput spawnDistributionInput,
+        IReadOnlyList<Waypoint> startingMainRoadWaypoints, IReadOnlyList<Waypoint> endingMainRoadWaypoints,
+        IReadOnlyList<Waypoint> startingSideRoadWaypoints, IReadOnlyList<Waypoint> endingSideRoadWaypoints)
+    {
+        float mainSpawns = spawnDistributionInput.GetMainRoadSpawns();
+        float sideSpawns = spawnDistributionInput.GetSideRoadSpawns();
+        float total = mainSpawns + sideSpawns;
+        // Weights are turned into a probability. For example, 3 main and 1 side give 0.75. Two
+        // zero weights give NaN, and a NaN comparison is always false.
+        float mainRoadSpawnProbability = mainSpawns / total;
+
+        float mainToMain = spawnDistributionInput.GetMainToMainSpawns();
+        float mainToSide = spawnDistributionInput.GetMainToSideSpawns();
+        total = mainToMain + mainToSide;
+        float mainToMainSpawnProbability = mainToMain / total;
+
+        float sideToMain = spawnDistributionInput.GetSideToMainSpawns();
+        float sideToSide = spawnDistributionInput.GetSideToSideSpawns();
+        total = sideToMain + sideToSide;
+        float sideToMainSpawnProbability = sideToMain / total;
+
+        // If no road nodes were found in graph.
+        if (startingMainRoadWaypoints.Count == 0)
+        {
+            mainRoadSpawnProbability = 0;
+        }
+        // If no road nodes buildings were found in graph.
+        if (endingMainRoadWaypoints.Count == 0)
+        {
+            mainToMainSpawnProbability = 0;
+            sideToMainSpawnProbability = 0;
+        }
+        // If no road nodes were found in graph.
+        if (startingSideRoadWaypoints.Count == 0)
+        {
+            mainRoadSpawnProbability = 1;
+        }
+        // If no road nodes buildings were found in graph.
+        if (endingSideRoadWaypoints.Count == 0)
+        {
+            mainToMainSpawnProbability = 1;
+            sideToMainSpawnProbability = 1;
+        }
+
+        return (mainRoadSpawnProbability, mainToMainSpawnProbability, sideToMainSpawnProbability);
+    }
+
     /// <summary>
     /// Part of the performance measurement.
     /// </summary>
