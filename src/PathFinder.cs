@@ -58,8 +58,9 @@ public class PathFinder : IPathFinder
             for (int i = 0; i < node.Waypoint.EdgesFrom.Count; i++)
             {
                 var edge = node.Waypoint.EdgesFrom[i];
-                // Cost is travel time, not distance: a 100 m edge at 20 m/s adds 5 s.
-                float timeFromStart = node.TimeFromStart + edge.Length / edge.MaxSpeed;
+                // Cost is travel time, not distance: a 100 m edge at 20 m/s adds 5 s. A straight
+                // edge has no limit of its own, so it is driven at the city's top speed.
+                float timeFromStart = node.TimeFromStart + edge.Length / Mathf.Min(edge.MaxSpeed, maxCitySpeed);
                 // Straight-line distance at the city's top speed never overestimates the remaining
                 // time, so the first dequeue of the end is optimal. For 300 m at 30 m/s the
                 // estimate is 10 s.
