@@ -801,8 +801,10 @@ public class UIManager : MonoBehaviour, IGeneratorInput, ISpawnDistributionInput
             sideRoadSettingsDropdown.value = settings.SideRoadSettings.SelectedTypeIndex;
             LoadValue(sideRoadLaneCountInputField, settings.SideRoadSettings.LaneCount);
             LoadValue(sideRoadsCountInputField, settings.SideRoadSettings.RoadsCount);
-            LoadValue(minSideRoadLanesInputField, settings.SideRoadSettings.MinSideRoadLanes);
+            // Each bound clamps the other, so the minimum is lowered before the saved pair loads.
+            LoadValue(minSideRoadLanesInputField, MinLanes);
             LoadValue(maxSideRoadLanesInputField, settings.SideRoadSettings.MaxSideRoadLanes);
+            LoadValue(minSideRoadLanesInputField, settings.SideRoadSettings.MinSideRoadLanes);
             oneWaySideRoadsToggle.isOn = settings.SideRoadSettings.OneWayRoads;
 
             algorithmSettingsDropdown.value = settings.AlgorithmSettings.SelectedTypeIndex;
