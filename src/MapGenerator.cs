@@ -111,14 +111,28 @@ public class MapGenerator : MonoBehaviour, IMapGenerator
         float cellSize = 2 * GetReach(Config.GetSettings().GridSettings.MaxLanes) + minRoadLength;
 
         var places = new GeneratorStandardIntersection[city.Columns, city.Rows];
-        for (int x = 0; x < city.Columns; x++)
+        while (true)
         {
-            for (int y = 0; y < city.Rows; y++)
+            for (int x = 0; x < city.Columns; x++)
             {
-                if (city.GetIncomingLanes(x, y).Any(lanes => lanes > 0) || city.GetOutgoingLanes(x, y).Any(lanes => lanes > 0))
+                for (int y = 0; y < city.Rows; y++)
                 {
-                    places[x, y] = new GeneratorStandardIntersection(this, new Vector3(x * cellSize, 0, y * cellSize), Vector3.forward, Directions, city.GetIncomingLanes(x, y), city.GetOutgoingLanes(x, y));
+                    places[x, y] = null;
+                    if (city.GetIncomingLanes(x, y).Any(lanes => lanes > 0) || city.GetOutgoingLanes(x, y).Any(lanes => lanes > 0))
+                    {
+                        places[x, y] = new GeneratorStandardIntersection(this, new Vector3(x * cellSize, 0, y * cellSize), Vector3.forward, Directions, city.GetIncomingLanes(x, y), city.GetOutgoingLanes(x, y));
+                    }
                 }
+            }
+            if (!MatchFacingLaneCounts())
+            {
+                break;
+            }
+            // A place trimmed lanes that its neighbour still had, which would end nowhere, so the
+            // places are laid again from the matched counts.
+            foreach (Transform waypoint in waypointHolder)
+            {
+                Destroy(waypoint.gameObject);
             }
         }
 
@@ -219,6 +233,42 @@ public class MapGenerator : MonoBehaviour, IMapGenerator
         endingMainRoadWaypoints.Clear();
         startingSideRoadWaypoints.Clear();
         endingSideRoadWaypoints.Clear();
+    }
+
+    /// <summary>
+    /// Lowers the lane counts of each pair of facing arms of neighbouring cross points to the lower
+    /// of the two; tells whether any count changed.
+    /// </summary>
+    private bool MatchFacingLaneCounts()
+    {
+        bool changed = false;
+        for (int x = 0; x < city.Columns; x++)
+        {
+            for (int y = 0; y < city.Rows; y++)
+            {
+                // Direction 0 leads to (x, y + 1) and 1 to (x + 1, y); their facing arms are 2 and 3.
+                for (int direction = 0; direction < 2; direction++)
+                {
+                    int nextX = x + direction;
+                    int nextY = y + 1 - direction;
+                    if (nextX < city.Columns && nextY < city.Rows)
+                    {
+                        changed |= MatchLaneCounts(city.GetOutgoingLanes(x, y), direction, city.GetIncomingLanes(nextX, nextY), direction + 2);
+                        changed |= MatchLaneCounts(city.GetIncomingLanes(x, y), direction, city.GetOutgoingLanes(nextX, nextY), direction + 2);
+                    }
+                }
+            }
+        }
+        return changed;
+    }
+
+    private static bool MatchLaneCounts(int[] laneCounts, int index, int[] otherLaneCounts, int otherIndex)
+    {
+        int lanes = Mathf.Min(laneCounts[index], otherLaneCounts[otherIndex]);
+        bool changed = laneCounts[index] != lanes || otherLaneCounts[otherIndex] != lanes;
+        laneCounts[index] = lanes;
+        otherLaneCounts[otherIndex] = lanes;
+        return changed;
     }
 
     /// <summary>
