@@ -159,7 +159,7 @@ public abstract class Intersection : MonoBehaviour
         vehiclesPassed = 0;
         totalPassageTime = 0;
         idealTotalPassageTime = 0;
-        // Collisions is not reset here.
+        collisions = 0;
         vehiclePassages = new Dictionary<ArtificialDriver, (float, float)>();
         ResetStateInternally();
     }

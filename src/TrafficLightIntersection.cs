@@ -289,6 +289,12 @@ internal class TrafficLightIntersection : Intersection {
 	protected override void ResetStateInternally () {
 		// Stops the phase cycle before clearing lanes so no coroutine acts on the emptied state.
 		StopAllCoroutines();
+		// A run reset during yellow would otherwise start the next run's first green held.
+		greenPhase = true;
+
+		foreach (Queue<ArtificialDriver> waitingDriversQueue in waitingDrivers.Values) {
+			waitingDriversQueue.Clear();
+		}
 
 		for (int i = 0; i < vehiclesOnLane.Length; i++) {
 			// Skips ways with no entry waypoints, whose rows were never allocated.
