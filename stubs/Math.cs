@@ -436,6 +436,20 @@ namespace UnityEngine
         }
 
         public Vector3 extents => size * 0.5f;
+
+        /// <summary>The world box around a unit cube under t; x, y and z are the cube's half axes.</summary>
+        internal static Bounds OfUnitCube(Transform t, out Vector3 x, out Vector3 y, out Vector3 z)
+        {
+            Vector3 center = t.TransformPoint(Vector3.zero);
+            x = t.TransformPoint(new Vector3(0.5f, 0, 0)) - center;
+            y = t.TransformPoint(new Vector3(0, 0.5f, 0)) - center;
+            z = t.TransformPoint(new Vector3(0, 0, 0.5f)) - center;
+            var extents = new Vector3(
+                System.Math.Abs(x.x) + System.Math.Abs(y.x) + System.Math.Abs(z.x),
+                System.Math.Abs(x.y) + System.Math.Abs(y.y) + System.Math.Abs(z.y),
+                System.Math.Abs(x.z) + System.Math.Abs(y.z) + System.Math.Abs(z.z));
+            return new Bounds(center, extents * 2);
+        }
     }
 
     /// <summary>The engine's random numbers (not seeded by the project).</summary>

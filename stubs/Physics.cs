@@ -117,14 +117,9 @@ namespace UnityEngine
         private static Box MakeBox(BoxCollider c)
         {
             Transform t = c.transform;
-            Vector3 center = t.TransformPoint(Vector3.zero);
-            Vector3 x = t.TransformPoint(new Vector3(0.5f, 0, 0)) - center;
-            Vector3 y = t.TransformPoint(new Vector3(0, 0.5f, 0)) - center;
-            Vector3 z = t.TransformPoint(new Vector3(0, 0, 0.5f)) - center;
-            var extents = new Vector3(
-                Math.Abs(x.x) + Math.Abs(y.x) + Math.Abs(z.x),
-                Math.Abs(x.y) + Math.Abs(y.y) + Math.Abs(z.y),
-                Math.Abs(x.z) + Math.Abs(y.z) + Math.Abs(z.z));
+            Bounds bounds = Bounds.OfUnitCube(t, out Vector3 x, out Vector3 y, out Vector3 z);
+            Vector3 center = bounds.center;
+            Vector3 extents = bounds.extents;
             Object body = c.Owner.GetComponentInParent<Rigidbody>();
             if (body is null)
             {

@@ -63,19 +63,7 @@ namespace UnityEngine
         /// <summary>The world axis-aligned box around the transformed unit cube.</summary>
         public Bounds bounds
         {
-            get
-            {
-                Transform t = transform;
-                Vector3 center = t.TransformPoint(Vector3.zero);
-                Vector3 x = t.TransformPoint(new Vector3(0.5f, 0, 0)) - center;
-                Vector3 y = t.TransformPoint(new Vector3(0, 0.5f, 0)) - center;
-                Vector3 z = t.TransformPoint(new Vector3(0, 0, 0.5f)) - center;
-                var extents = new Vector3(
-                    Math.Abs(x.x) + Math.Abs(y.x) + Math.Abs(z.x),
-                    Math.Abs(x.y) + Math.Abs(y.y) + Math.Abs(z.y),
-                    Math.Abs(x.z) + Math.Abs(y.z) + Math.Abs(z.z));
-                return new Bounds(center, extents * 2);
-            }
+            get => Bounds.OfUnitCube(transform, out _, out _, out _);
         }
     }
 
