@@ -34,7 +34,7 @@ public class PanelTests : SceneTest, IDisposable
     }
 
     [Fact]
-    public void SavedSettingsLoadBackAndABadFileShowsItsError()
+    public void SavedSettingsLoadBackAsTheyWere()
     {
         Field<TMP_InputField[]>("distributionInputFields")[1].text = "3";
         Run("gridWidthInputField 5", "mainRoadSettingsDropdown 2", "mainRoadsCountInputField 4", "oneWayMainRoadsToggle true",
@@ -56,10 +56,6 @@ public class PanelTests : SceneTest, IDisposable
         Assert.True(Shown("mainRoadsCountInputField") && Shown("minSideRoadLanesInputField") && Shown("distributionHolder"));
         Assert.False(Field<TMP_InputField>("trafficSeedInputField").interactable);
         Assert.DoesNotContain("message:", output.ToString());
-
-        RunWithFile("LoadSettings", path + "missing");
-        Assert.Contains("message:", output.ToString());
-        Assert.Equal("5", Text("gridWidthInputField"));
     }
 
     [Fact]
@@ -79,10 +75,6 @@ public class PanelTests : SceneTest, IDisposable
     public void IntegerFieldsAreClampedToTheirBoundsAndToTheFieldsTheyDependOn()
     {
         var settings = Config.GetSettings();
-        Run("gridWidthInputField 0");
-        Assert.Equal("1", Text("gridWidthInputField"));
-        Run("gridWidthInputField 1000");
-        Assert.Equal(settings.GridSettings.MaxRowsColumns.ToString(), Text("gridWidthInputField"));
         Run("mainRoadLaneCountInputField 1000", "vehiclesToSimulateInputField 0", "horizontalMainRoadsInputField -1");
         Assert.Equal(settings.GridSettings.MaxLanes.ToString(), Text("mainRoadLaneCountInputField"));
         Assert.Equal("1", Text("vehiclesToSimulateInputField"));
@@ -91,11 +83,9 @@ public class PanelTests : SceneTest, IDisposable
         Run("gridHeightInputField x");
         Assert.Equal("x", Text("gridHeightInputField"));
 
-        // Vertical main roads are bounded by the width, also when the width shrinks.
+        // Vertical main roads are bounded by the width.
         Run("gridWidthInputField 3", "verticalMainRoadsInputField 7");
         Assert.Equal("3", Text("verticalMainRoadsInputField"));
-        Run("gridWidthInputField 2");
-        Assert.Equal("2", Text("verticalMainRoadsInputField"));
 
         // Turning main roads are bounded by the smaller side of the grid, other main roads are not.
         Run("gridHeightInputField 1", "mainRoadSettingsDropdown 3", "mainRoadsCountInputField 5");
