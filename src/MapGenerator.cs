@@ -13,6 +13,11 @@ public class MapGenerator : MonoBehaviour, IMapGenerator
     public static float roadWidth = Config.GetSettings().RoadSettings.RoadWidth;
 
     private const int Directions = 4;
+    /// <summary>
+    /// The grid step of GeneratorCity's direction d: 0 is +y, 1 is +x, 2 is -y, 3 is -x.
+    /// </summary>
+    private static readonly int[] StepX = { 0, 1, 0, -1 };
+    private static readonly int[] StepY = { 1, 0, -1, 0 };
 
     [SerializeField] private float spaceBetweenOppositeRoads = 1f;
     [SerializeField] private float spaceBetweenRoads = 0.5f;
@@ -105,8 +110,6 @@ public class MapGenerator : MonoBehaviour, IMapGenerator
                 break;
         }
 
-        int[] dx = { 0, 1, 0, -1 };
-        int[] dy = { 1, 0, -1, 0 };
         // Far enough apart for the widest places, with a plain road between them.
         float cellSize = 2 * GetReach(Config.GetSettings().GridSettings.MaxLanes) + minRoadLength;
 
@@ -151,8 +154,8 @@ public class MapGenerator : MonoBehaviour, IMapGenerator
                 for (int direction = 0; direction < Directions; direction++)
                 {
                     Vector3 outward = GetDirection(direction);
-                    int nextX = x + dx[direction];
-                    int nextY = y + dy[direction];
+                    int nextX = x + StepX[direction];
+                    int nextY = y + StepY[direction];
                     if (nextX >= 0 && nextX < city.Columns && nextY >= 0 && nextY < city.Rows)
                     {
                         if (places[nextX, nextY] != null)
@@ -246,11 +249,11 @@ public class MapGenerator : MonoBehaviour, IMapGenerator
         {
             for (int y = 0; y < city.Rows; y++)
             {
-                // Direction 0 leads to (x, y + 1) and 1 to (x + 1, y); their facing arms are 2 and 3.
+                // Directions 0 and 1 visit each pair of neighbours once; their facing arms are 2 and 3.
                 for (int direction = 0; direction < 2; direction++)
                 {
-                    int nextX = x + direction;
-                    int nextY = y + 1 - direction;
+                    int nextX = x + StepX[direction];
+                    int nextY = y + StepY[direction];
                     if (nextX < city.Columns && nextY < city.Rows)
                     {
                         changed |= MatchLaneCounts(city.GetOutgoingLanes(x, y), direction, city.GetIncomingLanes(nextX, nextY), direction + 2);
