@@ -61,6 +61,10 @@ public class Program
         {
             return;
         }
+        else if (words[0] == "wait" && argument == "")
+        {
+            WaitForTheRun();
+        }
         else if (words[0] == "wait")
         {
             EngineHost.Run(float.Parse(argument, CultureInfo.InvariantCulture));
@@ -68,11 +72,21 @@ public class Program
         else if (words[0] == "hold")
         {
             string[] hold = argument.Split(' ');
-            var key = Enum.Parse<KeyCode>(hold[0]);
-            Input.PressKey(key);
+            var keys = hold[0].Split('+').Select(Enum.Parse<KeyCode>).ToList();
+            keys.ForEach(Input.PressKey);
             EngineHost.Run(float.Parse(hold[1], CultureInfo.InvariantCulture));
-            Input.ReleaseKey(key);
+            keys.ForEach(Input.ReleaseKey);
             Console.WriteLine("camera: " + scene.Camera.transform.position);
+        }
+        else if (words[0] == "drag")
+        {
+            string[] drag = argument.Split(' ');
+            Input.PressMouseButton(1);
+            EngineHost.Step();
+            Input.mousePosition += new Vector3(float.Parse(drag[0], CultureInfo.InvariantCulture), float.Parse(drag[1], CultureInfo.InvariantCulture), 0);
+            EngineHost.Step();
+            Input.ReleaseMouseButton(1);
+            Console.WriteLine("camera rotation: " + scene.Camera.transform.eulerAngles);
         }
         else if (words[0] == "marker")
         {
@@ -127,16 +141,21 @@ public class Program
             }
         }
         method.Invoke(scene.Panel, argument == "" ? null : new object[] { bool.Parse(argument) });
-        if (method.Name == "RunSimulation")
+    }
+
+    /// <summary>
+    /// Runs frames until the running simulation has ended or a message is shown.
+    /// </summary>
+    private void WaitForTheRun()
+    {
+        // The run ends by itself after its simulated total time, or a message tells why not.
+        var resetButton = scene.Get<Button>("resetButton");
+        var messageWindow = scene.Get<GameObject>("messageWindow");
+        bool running = resetButton.interactable;
+        EngineHost.RunUntil(() => !resetButton.interactable || messageWindow.activeSelf, float.MaxValue);
+        if (running && !resetButton.interactable)
         {
-            // The run ends by itself after its simulated total time, or a message tells why not.
-            var resetButton = scene.Get<Button>("resetButton");
-            var messageWindow = scene.Get<GameObject>("messageWindow");
-            EngineHost.RunUntil(() => !resetButton.interactable || messageWindow.activeSelf, float.MaxValue);
-            if (!resetButton.interactable)
-            {
-                Console.WriteLine("simulation finished");
-            }
+            Console.WriteLine("simulation finished");
         }
     }
 

@@ -115,7 +115,7 @@ public class JobTests : SceneTest
     [Fact]
     public void RunSimulationWritesTheResultsAndResetsTheRun()
     {
-        Run("totalTimeInputField 20", "outputFolderInputField " + folder, "GenerateMap", "RunSimulation");
+        Run("totalTimeInputField 20", "outputFolderInputField " + folder, "GenerateMap", "RunSimulation", "wait");
         Assert.Contains("simulation finished", output.ToString());
         foreach (string file in new[] { "GeneralData.csv", "VehiclePassages.csv", "IntersectionsData.csv", "TrafficDensityOverTime.csv", "UISettings.json" })
         {
@@ -129,9 +129,7 @@ public class JobTests : SceneTest
     [Fact]
     public void ResetSimulationStopsARunningSimulation()
     {
-        Run("totalTimeInputField 10", "outputFolderInputField " + folder, "GenerateMap");
-        scene.Panel.RunSimulation();
-        Run("wait 5");
+        Run("totalTimeInputField 10", "outputFolderInputField " + folder, "GenerateMap", "RunSimulation", "wait 5");
         Assert.NotEqual(0, scene.VehiclesHolder.childCount);
         Run("ResetSimulation", "wait 10");
         Assert.Equal(0, scene.VehiclesHolder.childCount);
