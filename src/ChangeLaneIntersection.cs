@@ -90,7 +90,7 @@ public class ChangeLaneIntersection : Intersection
                 // A newly arrived driver also waits behind a queued driver whose next edge it
                 // blocks, or that is queued on the path this driver wants, so a free path cannot
                 // be used to get past waiting drivers.
-                if (nextEdgeData.BlocksEdges.Contains(other.NextEdge) || nextEdge == other.CurrentEdge)
+                if (nextEdgeData.BlocksEdges.Contains(other.NextEdge) || nextEdge == other.NextEdge)
                 {
                     queue.Enqueue(driver);
                     driver.StopPoint = driver.CurrentEdge.TargetWaypoint.transform.position;

@@ -185,8 +185,8 @@ public class Edge {
 			// unit; the sign gives the turn side.
 			float turningAngleDegrees = 360 / (radiusToCenter * 2 * Mathf.PI) * turnDirection;
 
-			// Only right turns with a positive angle are compared with the limit here.
-			if (turningAngleDegrees > VehicleController.MaxRotationAngle) {
+			// Turns either way are compared with the limit.
+			if (Mathf.Abs(turningAngleDegrees) > VehicleController.MaxRotationAngle) {
 				throw new ArgumentException("A turn is too sharp. Vehicles wouldn't be able to traverse it.");
 			}
 

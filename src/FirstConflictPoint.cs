@@ -53,7 +53,7 @@ public class FirstConflictPoint : ConflictPoint
         // Just find the window, do not bother with special slow down
         WindowInfo conflictPointInfo = base.FindWindow(initialSpeed, initialTime, minSpeed, maxSpeed, controller, distanceFromPreviousPoint, previousHalfVehicleBufferLength);
         // If there is a window, check that it is fine, else return unchanged
-        if (!(conflictPointInfo is WindowFoundInfo info && !IsPathWithoutCollisions(info, distanceFromPreviousPoint, initialSpeed, controller)))
+        if (!(conflictPointInfo is WindowFoundInfo info && !IsPathWithoutCollisions(info, distanceFromPreviousPoint, initialSpeed, initialTime, controller)))
         {
             // Also returns windows that were not found, unchanged.
             return conflictPointInfo;
@@ -135,8 +135,11 @@ public class FirstConflictPoint : ConflictPoint
                 float slowDownDistance = initialSpeed / 2 * timeForSpeedChange_;
                 // Left distance after braking
                 float leftOverDistance = speedDistance - slowDownDistance;
-                // A negative leftOverDistance gives NaN here, and the NaN then flows through the
-                // rest of this branch.
+                // Braking to a stop would overrun the point, so the base window stands.
+                if (leftOverDistance < 0)
+                {
+                    return IsPathWithoutCollisions(windowInfo, distanceFromPreviousPoint, initialSpeed, initialTime, controller) ? windowInfo : new WindowNotFoundInfo(0);
+                }
                 float leftOverSpeed = Mathf.Sqrt(2 * leftOverDistance * acceleration);
                 // Cap speed at max speed of intersection;
                 if (leftOverSpeed > alternativeFinalSpeed)
@@ -201,7 +204,7 @@ public class FirstConflictPoint : ConflictPoint
             SavedSpecialSlowDownSpeed = null;
         }
         // Every found window, adjusted or not, is checked against the previous driver.
-        if (!IsPathWithoutCollisions((WindowFoundInfo)conflictPointInfo, distanceFromPreviousPoint, initialSpeed, controller))
+        if (!IsPathWithoutCollisions((WindowFoundInfo)conflictPointInfo, distanceFromPreviousPoint, initialSpeed, initialTime, controller))
         {
             // Zero delay signals a rejection without a suggested time shift.
             return new WindowNotFoundInfo(0);
@@ -215,9 +218,10 @@ public class FirstConflictPoint : ConflictPoint
     /// <param name="info">Information about arrival (speed, speed change wait, constant speed wait).</param>
     /// <param name="distanceFromPreviousPoint">Total distance from previous point.</param>
     /// <param name="initialSpeed">Initial speed before the previous distance.</param>
+    /// <param name="initialTime">Time at start.</param>
     /// <param name="controller">Controller to calculate half vehicle length.</param>
     /// <returns><c>true</c> if there are no collisions. <c>false</c> if there are.</returns>
-    private bool IsPathWithoutCollisions(WindowFoundInfo info, float distanceFromPreviousPoint, float initialSpeed, VehicleController controller)
+    private bool IsPathWithoutCollisions(WindowFoundInfo info, float distanceFromPreviousPoint, float initialSpeed, float initialTime, VehicleController controller)
     {
         // Nobody has registered since the last reset, so there is no one to overtake.
         if (savedInfo is null)
@@ -237,9 +241,9 @@ public class FirstConflictPoint : ConflictPoint
         // speed.
         float timeForNoSpeedUp = (savedFinalSpeed - info.FinalSpeed) / acceleration;
         float timeForInitialSpeed = savedArrivalTime - savedWaitAfterSpeedChange - timeForNoSpeedUp;
-        // The saved driver has already passed the stretch where it could be caught, at the current
-        // frame time.
-        if (Time.time > timeForInitialSpeed)
+        // The saved driver has already passed the stretch where it could be caught by the time
+        // this driver starts.
+        if (initialTime > timeForInitialSpeed)
         {
             return true;
         }
@@ -249,7 +253,7 @@ public class FirstConflictPoint : ConflictPoint
         // The gap also leaves room for the saved half length, the safety gap and this vehicle's
         // half length.
         float distanceForInitialSpeed = distanceFromPreviousPoint - distanceForNoSpeedUp - passTime - ArtificialDriver.SafetyGap - controller.HalfVehicleLength;
-        float timeLeftForInitialSpeed = timeForInitialSpeed - Time.time;
+        float timeLeftForInitialSpeed = timeForInitialSpeed - initialTime;
         // left1 accumulates this vehicle's distance; left2 and left3 track its current and reached
         // speed.
         float left1 = 0, left2 = initialSpeed, left3 = initialSpeed;

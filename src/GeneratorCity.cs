@@ -400,7 +400,8 @@ public class GeneratorCity
 
     /// <summary>
     /// The outer ring is added to openStarts on every call, so repeated calls add duplicate
-    /// candidates. A drawn candidate that is already Closed does not count toward count.
+    /// candidates. A drawn candidate that is already Closed, or has no open finish, does not
+    /// count toward count.
     /// </summary>
     private void AddRandomRoads(int count, bool oneWay, bool closeOppositeWay, Random random, Func<int> laneCountObtainer)
     {
@@ -469,6 +470,13 @@ public class GeneratorCity
                 y += currentDy;
             }
             
+            // A start facing a closed side has no finish and, like a closed start, does not count.
+            if (openFinishes.Count == 0)
+            {
+                i--;
+                continue;
+            }
+
             index = random.Next(openFinishes.Count);
             var (endX, endY, _) = openFinishes[index];
             // For side roads maxLanes is inclusive. For example, 1..3 yields 1, 2 or 3.

@@ -172,6 +172,11 @@ public class GeneratorStandardIntersection : GeneratorPlace
 
     // Divide the remaining lanes in the intersection between the ways and connect them
     int remainingWays = wayCount - 3;
+    // Three arms have only the right and left ways.
+    if (remainingWays == 0)
+    {
+      return;
+    }
     // For example, with 5 arms there are 2 remaining ways, so 4 lanes connect 2 lanes to each
     // remaining way.
     int waypointsConnectedWithEachDirection = incomingWaypointsOnWay.Length / remainingWays;
@@ -188,7 +193,7 @@ public class GeneratorStandardIntersection : GeneratorPlace
             continue;
           }
 
-          generator.CreateEdge(incomingWaypointsOnWay[i], targetWaypointsOnWay[i]);
+          generator.CreateEdge(incomingWaypointsOnWay[0], targetWaypointsOnWay[0]);
         }
       }
       else
@@ -205,7 +210,7 @@ public class GeneratorStandardIntersection : GeneratorPlace
         for (int waypointIndex = 0; waypointIndex < targetWaypointsOnWay.Length &&
           waypointIndex < waypointsConnectedWithEachDirection; waypointIndex++)
         {
-          generator.CreateEdge(incomingWaypointsOnWay[remainingWayIndex + waypointIndex], targetWaypointsOnWay[waypointIndex]);
+          generator.CreateEdge(incomingWaypointsOnWay[remainingWayIndex * waypointsConnectedWithEachDirection + waypointIndex], targetWaypointsOnWay[waypointIndex]);
         }
       }
     }

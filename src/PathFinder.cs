@@ -38,8 +38,8 @@ public class PathFinder : IPathFinder
     {
         var visited = new HashSet<Waypoint>();
 
-        // Capacity is the number of siblings of the start waypoint; every edge pushes a node, so
-        // this assumes waypoints share one parent and pushes do not exceed that count.
+        // Capacity starts at the number of siblings of the start waypoint and doubles when full,
+        // as every edge pushes a node and a waypoint can be queued once per incoming edge.
         var queue = new FastPriorityQueue<AStarNode>(start.gameObject.transform.parent.childCount);
         queue.Enqueue(new AStarNode(start, null, null, 0), 0);
 
@@ -65,6 +65,8 @@ public class PathFinder : IPathFinder
                 // time, so the first dequeue of the end is optimal. For 300 m at 30 m/s the
                 // estimate is 10 s.
                 float priority = timeFromStart + (Vector3.Distance(edge.TargetWaypoint.transform.position, end.transform.position) / maxCitySpeed);
+                if (queue.Count == queue.MaxSize)
+                    queue.Resize(2 * queue.MaxSize);
                 queue.Enqueue(new AStarNode(edge.TargetWaypoint, node, edge, timeFromStart), priority);
             }
 

@@ -22,9 +22,12 @@ class StopSignIntersection : Intersection
         else
         {
             // The leading driver needs to be handled differently to make it leave continue driving
-            Edge leavingEdge = driver.NextEdge.TargetWaypoint.FollowingEdge;
-            // The queue leader is released at once, taking one slot on its leaving edge.
-            leavingVehicles[leavingEdge]++;
+            // It is released at once if its leaving edge has room, else it stops and retries.
+            if (!MoveQueue())
+            {
+                driver.StopPoint = driver.CurrentEdge.TargetWaypoint.transform.position;
+                StartCoroutine(RepeatAttempt());
+            }
         }
     }
 

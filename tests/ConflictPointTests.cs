@@ -120,6 +120,11 @@ public class ConflictPointTests : IDisposable
 
         Found(Request(point, first));
         Assert.Null(point.SavedSpecialSlowDownSpeed);
+
+        // Too close to stop and start again, a driver keeps the plain window.
+        WindowFoundInfo plain = Found(point.FindWindowForTime(12, 0, minSpeed, 3, controller, 7, 0.25f, 0));
+        Assert.Null(point.SavedSpecialSlowDownSpeed);
+        Assert.Equal(3, plain.FinalSpeed);
     }
 
     [Fact]
@@ -130,6 +135,8 @@ public class ConflictPointTests : IDisposable
 
         Assert.Equal(0, Assert.IsType<WindowNotFoundInfo>(Request(point, second)).NeededTimeChange);
         Found(Request(point, second, 0, 4 * Distance));
+        // A follower that starts once the leader is through is timed from its own start.
+        Found(Request(point, second, 2 * Distance / minSpeed));
         point.Reset();
         Found(Request(point, second));
     }

@@ -90,6 +90,10 @@ public class GeneratorTests : IDisposable
         Assert.Equal(new[] { 1, 2, 1, 2 }, city.GetOutgoingLanes(0, 1));
         Assert.Equal(new[] { 1, 1, 1, 1 }, city.GetIncomingLanes(2, 2));
         Assert.Equal(new[] { 1, 1, 1, 1 }, city.GetOutgoingLanes(2, 2));
+
+        // Every start now faces a closed side, so random roads find no finish and add nothing.
+        city.AddRandomSideRoads(2, 3, 3, false, new System.Random(1));
+        Assert.Equal(new[] { 1, 2, 1, 2 }, city.GetIncomingLanes(0, 1));
     }
 
     [Fact]
@@ -180,6 +184,22 @@ public class GeneratorTests : IDisposable
         Waypoint[] right = Exits(Vector3.left);
         Assert.Equal(new[] { left[0], straight[0] }, stops[0].EdgesFrom.Select(edge => edge.TargetWaypoint));
         Assert.Equal(new[] { right[1], straight[1] }, stops[1].EdgesFrom.Select(edge => edge.TargetWaypoint));
+    }
+
+    [Fact]
+    public void StandardIntersectionOfThreeOrFiveArmsSharesItsLanesBetweenTheOtherArms()
+    {
+        int[] StopEdgeCounts(GeneratorStandardIntersection place, float armAngle) => place.GetIncomingWaypoints(Quaternion.Euler(0, armAngle, 0) * Vector3.forward)
+            .Select(entry => entry.FollowingEdge.TargetWaypoint.EdgesFrom.Count).ToArray();
+
+        // Three arms: a lane turns right and left only.
+        var three = new GeneratorStandardIntersection(generator, Vector3.zero, Vector3.forward, 3, new[] { 1, 1, 1 }, new[] { 1, 1, 1 });
+        Assert.Equal(new[] { 2 }, StopEdgeCounts(three, 0));
+        // Five arms: four lanes give the two arms across two lanes each, the outer lanes also
+        // turning; a single lane goes to both arms across too.
+        var five = new GeneratorStandardIntersection(generator, new Vector3(100, 0, 0), Vector3.forward, 5, new[] { 4, 1, 1, 1, 1 }, new[] { 1, 1, 4, 4, 1 });
+        Assert.Equal(new[] { 2, 1, 1, 2 }, StopEdgeCounts(five, 0));
+        Assert.Equal(new[] { 4 }, StopEdgeCounts(five, 72));
     }
 
     [Fact]

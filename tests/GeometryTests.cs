@@ -95,6 +95,7 @@ public class GeometryTests : IDisposable
 
         Connect(0, 0, North, 1.5f * tightestRadius, 1.5f * tightestRadius, East);
         Assert.Throws<ArgumentException>(() => Connect(0, 0, North, radius, radius, East));
+        Assert.Throws<ArgumentException>(() => Connect(0, 0, North, -radius, radius, Vector3.left));
         Assert.Throws<ArgumentException>(() => Connect(0, 0, North, 0, -10, North));
     }
 
@@ -276,6 +277,16 @@ public class GeometryTests : IDisposable
         var pathFinder = new PathFinder(new List<Waypoint> { start }, new List<Waypoint> { end });
 
         Assert.Same(direct, Assert.Single(pathFinder.FindShortestPath(start, end)));
+    }
+
+    [Fact]
+    public void PathFinderQueuesMoreRoutesThanThereAreWaypoints()
+    {
+        // Three lanes between the same two waypoints queue three routes to the end.
+        Waypoint start = generator.Waypoint(0, 0, North), end = generator.Waypoint(0, 10, North);
+        Edge[] lanes = { generator.CreateEdge(start, end), generator.CreateEdge(start, end), generator.CreateEdge(start, end) };
+
+        Assert.Contains(Assert.Single(new PathFinder(new List<Waypoint> { start }, new List<Waypoint> { end }).FindShortestPath(start, end)), lanes);
     }
 
     private static float Sum(IReadOnlyList<Edge> path)

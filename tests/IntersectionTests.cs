@@ -93,20 +93,24 @@ public class IntersectionTests : IDisposable
     }
 
     [Theory]
-    [InlineData("StopSignIntersection")]
-    [InlineData("TrafficLightIntersection")]
-    public void ExitHoldsNoMoreLeavingDriversThanFitBeforeTheNextPlace(string algorithm)
+    [InlineData("StopSignIntersection", false)]
+    [InlineData("TrafficLightIntersection", false)]
+    [InlineData("StopSignIntersection", true)]
+    public void ExitHoldsNoMoreLeavingDriversThanFitBeforeTheNextPlace(string algorithm, bool lastArrivesAlone)
     {
         // The light is not started: until then its first arm, north, has green.
         Build(algorithm);
         var settings = Config.GetSettings();
         int fit = Mathf.RoundToInt(settings.RoadSettings.DistanceBeforeIntersection / (settings.VehicleSettings.SafetyGap + settings.VehicleSettings.VehicleLength));
-        ArtificialDriver[] drivers = Enumerable.Range(0, fit + 1).Select(_ => Drive(North, South)).ToArray();
-        ArtificialDriver first = drivers[0], last = drivers[fit];
+        ArtificialDriver[] drivers = Enumerable.Range(0, lastArrivesAlone ? fit : fit + 1).Select(_ => Drive(North, South)).ToArray();
+        ArtificialDriver first = drivers[0];
         RunUntil(() => Stage(first) == 3);
         // A jam at the end of the exit road.
         first.StopPoint = first.CurrentEdge.TargetWaypoint.transform.position;
-        RunUntil(() => Stage(drivers[fit - 1]) == 3 && Stage(last) == 1);
+        RunUntil(() => Stage(drivers[fit - 1]) == 3);
+        // Alone, the last driver comes once the drivers before it have all left the stop queue.
+        ArtificialDriver last = lastArrivesAlone ? Drive(North, South) : drivers[fit];
+        RunUntil(() => Stage(last) == 1);
         EngineHost.Run(1);
         Assert.Equal(StopWaypoint(last), last.StopPoint);
         first.StopPoint = null;
