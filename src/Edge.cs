@@ -63,16 +63,14 @@ public class Edge {
 	}
 
 	private void CalculateSettings () {
-		// The local names are swapped: sourceTransform is the target waypoint and targetTransform
-		// the source waypoint.
-		Transform sourceTransform = targetWaypoint.transform;
-		Transform targetTransform = sourceWaypoint.transform;
-		Vector3 direction = sourceTransform.position - targetTransform.position;
-		float angle = Vector3.SignedAngle(targetTransform.forward, direction, Vector3.up);
+		Transform sourceTransform = sourceWaypoint.transform;
+		Transform targetTransform = targetWaypoint.transform;
+		Vector3 direction = targetTransform.position - sourceTransform.position;
+		float angle = Vector3.SignedAngle(sourceTransform.forward, direction, Vector3.up);
 
 		// A direction within 0.03 degrees of the source heading is treated as a straight piece.
 		if (Mathf.Abs(angle) > 0.03f) {
-			EdgePart[] parts = CalculateTurn(targetTransform, sourceTransform);
+			EdgePart[] parts = CalculateTurn(sourceTransform, targetTransform);
 
 			if (parts != null) {
 				this.parts = parts;
@@ -81,13 +79,13 @@ public class Edge {
 
 				Transform middle = notYetMiddleGameObject.transform;
 				// The midpoint is parented to the source waypoint so it moves with it.
-				middle.parent = targetTransform.transform;
-				middle.position = (targetTransform.position + sourceTransform.position) / 2;
+				middle.parent = sourceTransform;
+				middle.position = (sourceTransform.position + targetTransform.position) / 2;
 				middle.forward = direction;
 				middle.Rotate(Vector3.up, angle);
 
-				EdgePart[] partsBefore = CalculateTurn(targetTransform, middle);
-				EdgePart[] partsAfter = CalculateTurn(middle, sourceTransform);
+				EdgePart[] partsBefore = CalculateTurn(sourceTransform, middle);
+				EdgePart[] partsAfter = CalculateTurn(middle, targetTransform);
 
 				if (partsBefore != null && partsAfter != null) {
 					this.parts = new EdgePart[partsBefore.Length + partsAfter.Length];
@@ -107,11 +105,11 @@ public class Edge {
 			}
 		} else {
 			parts = new EdgePart[1];
-			parts[0] = new StraightEdgePart(targetTransform, sourceTransform, float.PositiveInfinity);
+			parts[0] = new StraightEdgePart(sourceTransform, targetTransform, float.PositiveInfinity);
 
 			// A straight piece needs both waypoints to face exactly the same way; otherwise
 			// construction fails.
-			if (targetTransform.forward != sourceTransform.forward) {
+			if (sourceTransform.forward != targetTransform.forward) {
 				throw new ArgumentException("Two following waypoints' directions aren't the same while supposed to be on a straight line.");
 			}
 		}
