@@ -87,9 +87,9 @@ public abstract class Intersection : MonoBehaviour
     {
         driver.CurrentIntersection = this;
         // Ideal time to travel the current and the next edge.
-        float distanceFromPreviousPoint = driver.CurrentEdge.Length / Mathf.Min(driver.CurrentEdge.MaxSpeed, driver.Controller.MaxSpeed) + driver.NextEdge.Length / Mathf.Min(driver.NextEdge.MaxSpeed, driver.Controller.MaxSpeed);
+        float idealTime = driver.CurrentEdge.Length / Mathf.Min(driver.CurrentEdge.MaxSpeed, driver.Controller.MaxSpeed) + driver.NextEdge.Length / Mathf.Min(driver.NextEdge.MaxSpeed, driver.Controller.MaxSpeed);
         // Fixed time keeps measurements in the physics time base.
-        vehiclePassages[driver] = (Time.fixedTime, distanceFromPreviousPoint);
+        vehiclePassages[driver] = (Time.fixedTime, idealTime);
         RegisterDriverInternally(driver);
     }
 
@@ -117,11 +117,11 @@ public abstract class Intersection : MonoBehaviour
     {
         driver.CurrentIntersection = null;
         vehiclesPassed++;
-        (float registerTime, float infoTime) = vehiclePassages[driver];
+        (float registerTime, float idealTime) = vehiclePassages[driver];
         // Actual time in the intersection since registration.
         totalPassageTime += Time.fixedTime - registerTime;
         // The leaving edge is added here because it is only known at unregistration.
-        idealTotalPassageTime += infoTime + driver.CurrentEdge.Length / Mathf.Min(driver.CurrentEdge.MaxSpeed, driver.Controller.MaxSpeed);
+        idealTotalPassageTime += idealTime + driver.CurrentEdge.Length / Mathf.Min(driver.CurrentEdge.MaxSpeed, driver.Controller.MaxSpeed);
         // Throws KeyNotFoundException if the driver never registered or registered before a reset.
         vehiclePassages.Remove(driver);
         // The subclass that released the driver must have incremented this edge, or the count
