@@ -173,7 +173,7 @@ public class ConflictPoint
     public virtual WindowInfo FindWindow(float initialSpeed, float initialTime, float minSpeed, float maxSpeed, VehicleController controller, float distanceFromPreviousPoint, float previousHalfVehicleBufferLength)
     {
         // Speed change location is if the speed change, speed change happens exactly at the beginning of linear speed change function
-        float waitBeforeSpeedChange, speed, waitAfterSpeedChange, time;
+        float waitBeforeSpeedChange, speed, timeToArrival, time;
         // Case 1: if desired speed equals initial speed, no speed changes are required
         if (initialSpeed == maxSpeed)
         {
@@ -183,8 +183,8 @@ public class ConflictPoint
             // reaches no finite time here when maxSpeed is also zero.
             speed = maxSpeed;
             // The whole distance is covered at unchanged speed.
-            waitAfterSpeedChange = distanceFromPreviousPoint / initialSpeed;
-            time = waitAfterSpeedChange;
+            timeToArrival = distanceFromPreviousPoint / initialSpeed;
+            time = timeToArrival;
         }
         // Case 2: Initial speed is smaller than destination's - speed up
         // This also works for configured car that can't speed up because it might be able to cross the intersection without speeding
@@ -201,33 +201,33 @@ public class ConflictPoint
                 speed = initialSpeed;
                 // Remaining distance is shorter than the half-buffer, so no speed change is
                 // planned and the current speed is kept.
-                waitAfterSpeedChange = distanceFromPreviousPoint / speed;
+                timeToArrival = distanceFromPreviousPoint / speed;
                 // Here time equals the full travel time, whereas in the other branches it is only
                 // the post-change part.
-                time = waitAfterSpeedChange;
+                time = timeToArrival;
             }
             else
             {
                 // Standard behaviour
                 // 0 = t*t*initialSpeed*initialSpeed/(2*acceleration) + 2*initialSpeed*t - distanceFromPreviousPoint
-                float discriminantRoot = Utility.SolveQuadraticEquation(controller.Acceleration, 2 * initialSpeed, -2 * distance)[0];
+                float speedUpTime = Utility.SolveQuadraticEquation(controller.Acceleration, 2 * initialSpeed, -2 * distance)[0];
                 // Speed = initial speed + acceleration * t
-                speed = initialSpeed + controller.Acceleration * discriminantRoot;
+                speed = initialSpeed + controller.Acceleration * speedUpTime;
                 // Intersection's speed limit overstepped
                 if (speed > maxSpeed)
                 {
                     // End speed is equal to destination speed
                     speed = maxSpeed;
                     // Time spent speeding up
-                    discriminantRoot = (speed - initialSpeed) / controller.Acceleration;
+                    speedUpTime = (speed - initialSpeed) / controller.Acceleration;
                     // Distance traveled during speeding up
-                    float distanceTraveled = (initialSpeed + speed) / 2 * discriminantRoot;
+                    float distanceTraveled = (initialSpeed + speed) / 2 * speedUpTime;
                     // Remaining distance calculated
                     float remainingDistance = distanceFromPreviousPoint - distanceTraveled;
                     // Time added after speed change after converting to seconds
                     float timeAfterSpeedChange = remainingDistance / speed;
                     // Total time since start based on accelerating time and remaining time
-                    waitAfterSpeedChange = discriminantRoot + timeAfterSpeedChange;
+                    timeToArrival = speedUpTime + timeAfterSpeedChange;
                     // Total time (absolute)
                     time = timeAfterSpeedChange;
                 }
@@ -240,7 +240,7 @@ public class ConflictPoint
                     // Pass time equals travel distance/travel speed
                     float constantSpeedTime = constantSpeedDistance / speed;
                     // Total time since start based on accelerating time and remaining time
-                    waitAfterSpeedChange = discriminantRoot + constantSpeedTime;
+                    timeToArrival = speedUpTime + constantSpeedTime;
                     // Total time (absolute)
                     time = constantSpeedTime;
                 }
@@ -272,18 +272,16 @@ public class ConflictPoint
             speed = maxSpeed;
             // Arrival is reached when braking ends; the remaining half-buffer length is not added
             // to this time.
-            waitAfterSpeedChange = waitBeforeSpeedChange + decelerationTime;
+            timeToArrival = waitBeforeSpeedChange + decelerationTime;
             // Zero time after the change means arrival coincides with reaching maxSpeed.
             time = 0;
         }
         // Calculate time or arrival
-        float time2 = initialTime + waitAfterSpeedChange;
+        float arrivalTime = initialTime + timeToArrival;
         // If there is no conflict, return the values as is.
-        if (IsWindowWithoutCollisions(out float newStartTime, time2, speed, controller))
+        if (IsWindowWithoutCollisions(out float newStartTime, arrivalTime, speed, controller))
         {
-            // Fields are passed positionally; the third argument becomes WaitAfterSpeedChange even
-            // though the local named waitAfterSpeedChange is the total.
-            return new WindowFoundInfo(speed, waitBeforeSpeedChange, time, time2);
+            return new WindowFoundInfo(speed, waitBeforeSpeedChange, time, arrivalTime);
         }
         // Else, recursively call window, but with a start time added
         return FindWindowForTime(initialSpeed, initialTime, minSpeed, maxSpeed, controller, distanceFromPreviousPoint, newStartTime + AutonomousIntersection.SmallTimeBuffer, previousHalfVehicleBufferLength);
@@ -309,7 +307,7 @@ public class ConflictPoint
     {
         // All outputs are assigned on every path out of the loop below, which the compiler
         // requires before the final return.
-        float waitBeforeSpeedChange, finalSpeed, waitAfterSpeedChange, time, arrivalTime;
+        float waitBeforeSpeedChange, finalSpeed, timeToArrival, time, arrivalTime;
         // Fully calculate the speed available at this time using the new distance we can use to slow down
         float constantSpeedDistance = controller.HalfVehicleLength * vehicleLengthBuffer;
         // The last half-buffer length before the point is always crossed at final speed, so only
@@ -377,61 +375,58 @@ public class ConflictPoint
                 distanceFromEntry -= previousHalfVehicleBufferLength;
                 // Time spent crossing the half-buffer length at the initial speed before braking
                 // starts.
-                float distanceFromEntryBufferDistance = previousHalfVehicleBufferLength / initialSpeed;
-                availableTime -= distanceFromEntryBufferDistance;
+                float bufferCrossingTime = previousHalfVehicleBufferLength / initialSpeed;
+                availableTime -= bufferCrossingTime;
                 // Assign the max speed for the intersection because we will be at max speed for the intersection.
                 finalSpeed = maxSpeed;
                 // Arrival time - Time by end of speed change - distance traveled at destination speed - buffer length adaptarion + buffer delay;
-                float waitBeforeSpeedChange_ = 
+                // The profile is to cruise at the initial speed, brake to maxSpeed, then cruise;
+                // this is the first cruise duration solved from that distance and time.
+                waitBeforeSpeedChange =
                                              - (initialSpeed + finalSpeed) / (2 * brakeDeceleration) // (+) on low initialSpeed
                                                             - availableTime * finalSpeed / (initialSpeed - finalSpeed) // (-) on low intialSpeed (division by number closer to 0, as the speed difference is small when final Speed is higher)
                                                                                   + finalSpeed / brakeDeceleration + distanceFromEntry / (initialSpeed - finalSpeed) // (+) on low initialSpeed (because of the division logic above alonside distanceFromEntry as a very small number)
-                                                                                                                                                     + distanceFromEntryBufferDistance;
-
-                // The profile is to cruise at the initial speed, brake to maxSpeed, then cruise;
-                // this is the first cruise duration solved from that distance and time.
-                waitBeforeSpeedChange = waitBeforeSpeedChange_;
-                float waitTimeAtSpeedChange_ = (initialSpeed - finalSpeed) / brakeDeceleration;
+                                                                                                                                                     + bufferCrossingTime;
+                float waitTimeAtSpeedChange = (initialSpeed - finalSpeed) / brakeDeceleration;
                 // Distance left
-                waitAfterSpeedChange = distanceFromEntryBufferDistance + availableTime + constantSpeedDistance / finalSpeed;
+                timeToArrival = bufferCrossingTime + availableTime + constantSpeedDistance / finalSpeed;
                 // The braking duration is taken out so that time holds only the constant-speed
                 // part after the change.
-                time = waitAfterSpeedChange - waitBeforeSpeedChange - waitTimeAtSpeedChange_;
+                time = timeToArrival - waitBeforeSpeedChange - waitTimeAtSpeedChange;
             }
             else if (initialSpeed < finalSpeed && finalSpeed < maxSpeed)
             {
                 // If we are at speed up state, using the previous logic without half the buffer length will be incorrect. In fact, value would be smaller than zero.
                 // Setup coefficients
-                float squareCoefficient = 1, linearCoefficient = -2 * initialSpeed, concatenatedCoefficient = initialSpeed * initialSpeed + initialSpeed * availableTime * 2 * acceleration - 2 * acceleration * distanceFromEntry;
+                float squareCoefficient = 1, linearCoefficient = -2 * initialSpeed, constantCoefficient = initialSpeed * initialSpeed + initialSpeed * availableTime * 2 * acceleration - 2 * acceleration * distanceFromEntry;
                 // As this formula finds only one root and
-                finalSpeed = Utility.SolveQuadraticEquation(squareCoefficient, linearCoefficient, concatenatedCoefficient)[0];
+                finalSpeed = Utility.SolveQuadraticEquation(squareCoefficient, linearCoefficient, constantCoefficient)[0];
                 // The solve may exceed the limit, so it is capped and the profile recomputed.
                 if (finalSpeed > maxSpeed)
                 {
                     // As the calculated speed is greater than the true speed, case 2 applies.
                     finalSpeed = maxSpeed;
                     // Time required to speed up
-                    float timeAtSpeedChange_ = (finalSpeed - initialSpeed) / acceleration;
+                    float timeAtSpeedChange = (finalSpeed - initialSpeed) / acceleration;
                     // Distance traveled during speeding up
-                    float distanceMidway = (initialSpeed + finalSpeed) / 2 * timeAtSpeedChange_;
+                    float distanceMidway = (initialSpeed + finalSpeed) / 2 * timeAtSpeedChange;
                     // Calcualated as the distance spent speeding up, then traveling at max speed to conflict point after speeding up.
-                    float waitBeforeSpeedChange_ = (distanceFromEntry - distanceMidway - finalSpeed * (availableTime - timeAtSpeedChange_)) / (initialSpeed - finalSpeed);
                     // The denominator is negative because final speed exceeds initial speed.
-                    waitBeforeSpeedChange = waitBeforeSpeedChange_;
-                    // waitaAfterSpeedChange is easy, it's the time before in addition to time traveled at constant speed
-                    waitAfterSpeedChange = availableTime + constantSpeedDistance / finalSpeed;
-                    // time is the waitAfterSpeedChange time subtracted by waitBeforeSpeedChange time
-                    time = waitAfterSpeedChange - waitBeforeSpeedChange - timeAtSpeedChange_;
+                    waitBeforeSpeedChange = (distanceFromEntry - distanceMidway - finalSpeed * (availableTime - timeAtSpeedChange)) / (initialSpeed - finalSpeed);
+                    // timeToArrival is easy, it's the time before in addition to time traveled at constant speed
+                    timeToArrival = availableTime + constantSpeedDistance / finalSpeed;
+                    // time is the timeToArrival time subtracted by waitBeforeSpeedChange time
+                    time = timeToArrival - waitBeforeSpeedChange - timeAtSpeedChange;
                 }
                 else
                 {
                     // In this case we can travel at this speed just fine.
                     // Calculate time needed to speed up on this limited speed.
-                    float timeAtSpeedChange_ = (finalSpeed - initialSpeed) / acceleration;
+                    float timeAtSpeedChange = (finalSpeed - initialSpeed) / acceleration;
                     // Negative wait before speed change becuase the speed change happens before this point
-                    waitBeforeSpeedChange = availableTime - timeAtSpeedChange_;
+                    waitBeforeSpeedChange = availableTime - timeAtSpeedChange;
                     // Arrival window is calculated by adding the travel time at the final speed to the available time - distance at speed change stays the same after the speed change
-                    waitAfterSpeedChange = availableTime + constantSpeedDistance / finalSpeed;
+                    timeToArrival = availableTime + constantSpeedDistance / finalSpeed;
                     // Time is a simple calculation as we travel at max speed
                     time = constantSpeedDistance / finalSpeed;
                 }
@@ -456,7 +451,7 @@ public class ConflictPoint
                     return new WindowNotFoundInfo(arrivalStartTime - (initialTime + previousHalfVehicleBufferLength / initialSpeed + slowDownTime + leftOverDistance));
                 }
                 // By end of speed change - speed should be same as specified by time of arrival
-                waitAfterSpeedChange = availableTime + constantSpeedDistance / finalSpeed;
+                timeToArrival = availableTime + constantSpeedDistance / finalSpeed;
                 // Speed difference
                 float speedDifference = finalSpeed - initialSpeed;
                 // If acceleration is required after slowing down
@@ -467,10 +462,10 @@ public class ConflictPoint
                     // Speed change wait time
                     waitBeforeSpeedChange = previousHalfVehicleBufferLength / initialSpeed;
                     // Speed change time
-                    float waitTimeAtSpeedChange_ = -speedDifference / brakeDeceleration;
+                    float waitTimeAtSpeedChange = -speedDifference / brakeDeceleration;
                     // The half-buffer is crossed at initial speed before braking, so it is counted
                     // as the wait before the change.
-                    time = waitAfterSpeedChange - waitBeforeSpeedChange - waitTimeAtSpeedChange_;
+                    time = timeToArrival - waitBeforeSpeedChange - waitTimeAtSpeedChange;
                 }
                 else
                 {
@@ -479,14 +474,14 @@ public class ConflictPoint
                     // Speed change wait time
                     waitBeforeSpeedChange = 0;
                     // Speed change time
-                    float waitTimeAtSpeedChange_ = speedDifference / acceleration;
+                    float waitTimeAtSpeedChange = speedDifference / acceleration;
                     // No wait before the change, so the whole available time less the change time
                     // is spent at final speed.
-                    time = waitAfterSpeedChange - waitTimeAtSpeedChange_;
+                    time = timeToArrival - waitTimeAtSpeedChange;
                 }
             }
             // Calculate the absolute time of arrival and check it for collisions.
-            arrivalTime = initialTime + waitAfterSpeedChange;
+            arrivalTime = initialTime + timeToArrival;
             // On failure arrivalStartTime receives the end of the conflicting reservation, which
             // becomes the new earliest arrival.
             if (IsWindowWithoutCollisions(out arrivalStartTime, arrivalTime, finalSpeed, controller))

@@ -113,26 +113,26 @@ public class FirstConflictPoint : ConflictPoint
         float alternativeFinalSpeed = Mathf.Min(Mathf.Sqrt(initialSpeed * initialSpeed + 2 * speedDistance * acceleration), maxSpeed);
         // Root coefficients
         float squareCoefficient = acceleration + brakeDeceleration,
-               concatenatedCoefficient = -2 * alternativeFinalSpeed * (acceleration + brakeDeceleration),
-                linearCoefficient = brakeDeceleration * alternativeFinalSpeed * alternativeFinalSpeed +
+               linearCoefficient = -2 * alternativeFinalSpeed * (acceleration + brakeDeceleration),
+                constantCoefficient = brakeDeceleration * alternativeFinalSpeed * alternativeFinalSpeed +
                     acceleration * (-initialSpeed * initialSpeed + 2 * (alternativeFinalSpeed * initialSpeed + brakeDeceleration * (speedDistance - cumulativeTime * alternativeFinalSpeed)));
         // The same equation is solved again below; a non-empty result means a
         // brake-then-accelerate profile reaching alternativeFinalSpeed on time exists.
-        if (Utility.SolveQuadraticEquation(squareCoefficient, concatenatedCoefficient, linearCoefficient).Length != 0)
+        if (Utility.SolveQuadraticEquation(squareCoefficient, linearCoefficient, constantCoefficient).Length != 0)
         {
             // Apply the larger solution - the speed to slow down to
-            float[] exampleRoot = Utility.SolveQuadraticEquation(squareCoefficient, concatenatedCoefficient, linearCoefficient);
+            float[] roots = Utility.SolveQuadraticEquation(squareCoefficient, linearCoefficient, constantCoefficient);
             // Takes the larger root, assuming ascending root order.
-            float exampleFinalSpeed = exampleRoot[exampleRoot.Length - 1];
+            float slowDownSpeed = roots[roots.Length - 1];
             // A negative solution means the vehicle has to come to a full stop
-            if (exampleFinalSpeed < 0)
+            if (slowDownSpeed < 0)
             {
                 // Slow down to a stop
-                exampleFinalSpeed = 0;
+                slowDownSpeed = 0;
                 // Spent time braking
-                float timeForSpeedChange_ = initialSpeed / brakeDeceleration;
+                float timeForSpeedChange = initialSpeed / brakeDeceleration;
                 // Distance traveled when braking
-                float slowDownDistance = initialSpeed / 2 * timeForSpeedChange_;
+                float slowDownDistance = initialSpeed / 2 * timeForSpeedChange;
                 // Left distance after braking
                 float leftOverDistance = speedDistance - slowDownDistance;
                 // Braking to a stop would overrun the point, so the base window stands.
@@ -170,29 +170,27 @@ public class FirstConflictPoint : ConflictPoint
                     timeToArrival = cumulativeTime + totalTimeSpentTravelingToConflict;
                 }
                 // Wait before the slow down is what remains of the time to arrival
-                float waitTimeBeforeSpeedChange = timeToArrival - timeForSpeedChange_ - speedChangeWait - totalTimeSpentTravelingToConflict;
+                float waitTimeBeforeSpeedChange = timeToArrival - timeForSpeedChange - speedChangeWait - totalTimeSpentTravelingToConflict;
                 // A slowdown speed of zero marks a full stop before speeding up again.
-                SavedSpecialSlowDownSpeed = exampleFinalSpeed;
+                SavedSpecialSlowDownSpeed = slowDownSpeed;
                 // Create final window
                 conflictPointInfo = new WindowFoundInfo(leftOverSpeed, waitTimeBeforeSpeedChange, totalTimeSpentTravelingToConflict, initialTime + timeToArrival);
             }
             else
             {
-                // Out speed without speedup - the previously calculated one
-                float windowFinalSpeed = exampleFinalSpeed;
                 // Time spent slowing down
-                float timeForSpeedChange_ = (initialSpeed - windowFinalSpeed) / brakeDeceleration;
+                float timeForSpeedChange = (initialSpeed - slowDownSpeed) / brakeDeceleration;
                 // Time we will spend going back from window final speed
-                float waitTimeToGetBackToMaxSpeed = ((alternativeFinalSpeed - windowFinalSpeed) / acceleration);
+                float waitTimeToGetBackToMaxSpeed = ((alternativeFinalSpeed - slowDownSpeed) / acceleration);
                 // Slow down wait - without change as we are slowing down
                 float waitTimeBeforeSpeedChange = 0;
                 // Time to arrival, relative to the initial time
                 float timeToArrival = cumulativeTime + speedFreeDistance / alternativeFinalSpeed;
                 // Time left after both speed changes
-                float totalTimeSpent = timeToArrival - timeForSpeedChange_ - waitTimeToGetBackToMaxSpeed;
+                float totalTimeSpent = timeToArrival - timeForSpeedChange - waitTimeToGetBackToMaxSpeed;
                 // Stored for the path check below and for AddDriver, which uses it as the saved
                 // approach speed.
-                SavedSpecialSlowDownSpeed = exampleFinalSpeed;
+                SavedSpecialSlowDownSpeed = slowDownSpeed;
                 // Arrival is at alternativeFinalSpeed, reached after braking to the slowdown speed
                 // and accelerating again.
                 conflictPointInfo = new WindowFoundInfo(alternativeFinalSpeed, waitTimeBeforeSpeedChange, totalTimeSpent, initialTime + timeToArrival);
@@ -254,10 +252,8 @@ public class FirstConflictPoint : ConflictPoint
         // half length.
         float distanceForInitialSpeed = distanceFromPreviousPoint - distanceForNoSpeedUp - passTime - ArtificialDriver.SafetyGap - controller.HalfVehicleLength;
         float timeLeftForInitialSpeed = timeForInitialSpeed - initialTime;
-        // left1 accumulates this vehicle's distance; left2 and left3 track its current and reached
-        // speed.
-        float left1 = 0, left2 = initialSpeed, left3 = initialSpeed;
-        float wait1, wait2;
+        float travelledDistance = 0, currentSpeed = initialSpeed, reachedSpeed = initialSpeed;
+        float waitInTime, waitOverrun;
         // Use saves for leaving driver
         if (SavedSpecialSlowDownSpeed.HasValue)
         {
@@ -272,32 +268,32 @@ public class FirstConflictPoint : ConflictPoint
             timeLeftForInitialSpeed -= slowDownWait;
             // Speed during slow down is average of the speeds
             float slowDownSpeed = (initialSpeed + SavedSpecialSlowDownSpeed.Value) / 2;
-            left1 += slowDownSpeed * slowDownWait;
+            travelledDistance += slowDownSpeed * slowDownWait;
             // Set values for distance tracking
-            left2 = SavedSpecialSlowDownSpeed.Value;
-            left3 = left2;
+            currentSpeed = SavedSpecialSlowDownSpeed.Value;
+            reachedSpeed = currentSpeed;
         }
         // The initial-speed cruise is split at the end of the remaining time; whatever overruns it
-        // moves into wait2.
-        wait1 = info.WaitBeforeSpeedChange;
-        wait2 = 0;
+        // moves into waitOverrun.
+        waitInTime = info.WaitBeforeSpeedChange;
+        waitOverrun = 0;
         if (info.WaitBeforeSpeedChange > timeLeftForInitialSpeed)
         {
-            wait1 = timeLeftForInitialSpeed;
+            waitInTime = timeLeftForInitialSpeed;
             timeLeftForInitialSpeed = 0;
-            wait2 = info.WaitBeforeSpeedChange - wait1;
+            waitOverrun = info.WaitBeforeSpeedChange - waitInTime;
         }
         else
         {
-            timeLeftForInitialSpeed -= wait1;
+            timeLeftForInitialSpeed -= waitInTime;
         }
         // Distance covered while cruising at the tracked speed.
-        left1 += wait1 * left2;
+        travelledDistance += waitInTime * currentSpeed;
         // If some time is left over
         if (timeLeftForInitialSpeed > 0)
         {
             // The speed change toward the conflict speed is clipped to the time left.
-            float speedDifference = info.FinalSpeed - left2;
+            float speedDifference = info.FinalSpeed - currentSpeed;
             float speedChangeTime;
             // Accelerate if the conflict speed is higher, else slow down
             if (speedDifference > 0)
@@ -322,12 +318,12 @@ public class FirstConflictPoint : ConflictPoint
                 if (speedDifference > 0)
                 {
                     // Partial acceleration: the speed reached when time runs out.
-                    speedAfterSpeedChange = left2 + speedChangeTime * controller.Acceleration;
+                    speedAfterSpeedChange = currentSpeed + speedChangeTime * controller.Acceleration;
                 }
                 else
                 {
                     // Partial braking: the speed reached when time runs out.
-                    speedAfterSpeedChange = left2 - speedChangeTime * controller.BrakeDeceleration;
+                    speedAfterSpeedChange = currentSpeed - speedChangeTime * controller.BrakeDeceleration;
                 }
             }
             else
@@ -336,50 +332,50 @@ public class FirstConflictPoint : ConflictPoint
                 timeLeftForInitialSpeed -= speedChangeTime;
             }
             // A linear speed change covers distance at the mean of its two speeds.
-            float averageSpeed = (left2 + speedAfterSpeedChange) / 2;
-            left1 += averageSpeed * speedChangeTime;
+            float averageSpeed = (currentSpeed + speedAfterSpeedChange) / 2;
+            travelledDistance += averageSpeed * speedChangeTime;
             // The speed actually reached becomes the starting point for the closing check.
-            left3 = speedAfterSpeedChange;
+            reachedSpeed = speedAfterSpeedChange;
             if (timeLeftForInitialSpeed > 0)
             {
                 // Travel at constant speed while waiting for transit
-                left1 += timeLeftForInitialSpeed * info.FinalSpeed;
+                travelledDistance += timeLeftForInitialSpeed * info.FinalSpeed;
             }
         }
-        // Approaching speed check. Reached speed is left3
-        if (left3 > info.FinalSpeed)
+        // Approaching speed check.
+        if (reachedSpeed > info.FinalSpeed)
         {
             // If faster than the conflict speed, the extra distance gained while the leader
             // accelerates away is compared below.
-            float speedChangeTime = (left3 - info.FinalSpeed) / acceleration;
-            if (wait2 > speedChangeTime)
+            float speedChangeTime = (reachedSpeed - info.FinalSpeed) / acceleration;
+            if (waitOverrun > speedChangeTime)
             {
                 // Both the follower's distance and the leader's allowance grow over the same
                 // interval.
-                left1 += left3 * speedChangeTime;
-                distanceForInitialSpeed += (info.FinalSpeed + left3) / 2 * speedChangeTime;
+                travelledDistance += reachedSpeed * speedChangeTime;
+                distanceForInitialSpeed += (info.FinalSpeed + reachedSpeed) / 2 * speedChangeTime;
             }
             else
             {
                 // Speed of the leading vehicle after the remaining wait
-                float speedSoonAfterInitial = info.FinalSpeed + acceleration * wait2;
+                float speedSoonAfterInitial = info.FinalSpeed + acceleration * waitOverrun;
                 // Keep the reached speed for the rest of the wait
-                left1 += left3 * wait2;
+                travelledDistance += reachedSpeed * waitOverrun;
                 // Tracked distance
-                distanceForInitialSpeed += (info.FinalSpeed + speedSoonAfterInitial) / 2 * wait2;
+                distanceForInitialSpeed += (info.FinalSpeed + speedSoonAfterInitial) / 2 * waitOverrun;
                 // Speed down where it needs to be
-                float speedChangeTime2 = (left3 - speedSoonAfterInitial) / (acceleration + controller.BrakeDeceleration);
+                float speedChangeTime2 = (reachedSpeed - speedSoonAfterInitial) / (acceleration + controller.BrakeDeceleration);
                 // speed change curve final speed
                 float finalSpeedCurve = speedSoonAfterInitial + acceleration * speedChangeTime2;
                 // This vehicle brakes while the leader accelerates, and the two meet at a common
                 // speed.
-                left1 += (left3 + finalSpeedCurve) / 2 * speedChangeTime2;
+                travelledDistance += (reachedSpeed + finalSpeedCurve) / 2 * speedChangeTime2;
                 // The leader's distance over the same meeting interval.
                 distanceForInitialSpeed += (speedSoonAfterInitial + finalSpeedCurve) / 2 * speedChangeTime2;
             }
         }
         // Accepted only if this vehicle's distance never exceeds the leader's allowance.
-        return left1 <= distanceForInitialSpeed;
+        return travelledDistance <= distanceForInitialSpeed;
     }
 
     /// <summary>
