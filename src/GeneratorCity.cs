@@ -264,22 +264,22 @@ public class GeneratorCity
     private void AddParallelMainRoads(int count, bool vertical, int lanes, bool oneWay)
     {
         float linearRow;
-        int endX;
-        int endY;
+        int roadStart;
+        int roadEnd;
         int direction;
         
         if (vertical)
         {
             linearRow = Columns;
-            endX = Rows;
-            endY = -1;
+            roadStart = Rows;
+            roadEnd = -1;
             direction = 2;
         }
         else
         {
             linearRow = Rows;
-            endX = -1;
-            endY = Columns;
+            roadStart = -1;
+            roadEnd = Columns;
             direction = 1;
         }
 
@@ -292,14 +292,14 @@ public class GeneratorCity
             
             if (vertical)
             {
-                AddRoad(pointStart, endX, pointStart, endY, direction, lanes, oneWay, true);
+                AddRoad(pointStart, roadStart, pointStart, roadEnd, direction, lanes, oneWay, true);
             }
             else
             {
-                AddRoad(endX, pointStart, endY, pointStart, direction, lanes, oneWay, true);
+                AddRoad(roadStart, pointStart, roadEnd, pointStart, direction, lanes, oneWay, true);
             }
             
-            (endX, endY) = (endY, endX);
+            (roadStart, roadEnd) = (roadEnd, roadStart);
             direction = (direction + 2) % Directions;
         }
     }

@@ -77,11 +77,11 @@ public class GeneratorStandardIntersection : GeneratorPlace
   /// </summary>
   private void TrimLaneCounts(int[] laneCounts, bool areIncoming, int[] otherLaneCounts, int directionIndex)
   {
-    int thisWaypointCount = otherLaneCounts[GetDirectionIndex(directionIndex + 2)];
+    int oppositeWaypointCount = otherLaneCounts[GetDirectionIndex(directionIndex + 2)];
     int nextWaypointCount = otherLaneCounts[GetDirectionIndex(areIncoming ? directionIndex + 1 : directionIndex - 1)];
     int previousWaypointCount = otherLaneCounts[GetDirectionIndex(areIncoming ? directionIndex - 1 : directionIndex + 1)];
     laneCounts[directionIndex] = Mathf.Min(laneCounts[directionIndex],
-      (thisWaypointCount > 0 ? thisWaypointCount : Mathf.Min(nextWaypointCount, 1)) +
+      (oppositeWaypointCount > 0 ? oppositeWaypointCount : Mathf.Min(nextWaypointCount, 1)) +
       Mathf.Min(previousWaypointCount, 1));
   }
 
@@ -164,7 +164,7 @@ public class GeneratorStandardIntersection : GeneratorPlace
     }
 
     // Connect the left side waypoints
-    targetWaypointsOnWay = outgoingWaypoints[GetDirectionIndex(directionIndex + -1)];
+    targetWaypointsOnWay = outgoingWaypoints[GetDirectionIndex(directionIndex - 1)];
     if (targetWaypointsOnWay.Length != 0)
     {
       generator.CreateEdge(incomingWaypointsOnWay[incomingWaypointsOnWay.Length - 1], targetWaypointsOnWay[targetWaypointsOnWay.Length - 1]);
