@@ -87,8 +87,7 @@ public class OutputSaver : IOutputSaver
 
         builder.AppendLine($"Maximum achieved traffic density (vehicles):{separator}{statisticsCollector.MaxTrafficDensity}");
 
-        // Item2 to Item4 are total passages, total passage time and total ideal time.
-        var algorithmPassages = new Dictionary<Type, (int intersectionsCount, int, float, float, int unfinishedPassageCount, float unfinishedTotalPassageTime)>();
+        var algorithmPassages = new Dictionary<Type, (int intersectionsCount, int passageCount, float totalPassageTime, float idealTotalPassageTime, int unfinishedPassageCount, float unfinishedTotalPassageTime)>();
         // Every algorithm gets a row, even with no intersections, and every recorded algorithm
         // must be one of these types or the lookup below throws.
         foreach (var type in Intersection.SubTypes)
@@ -102,9 +101,9 @@ public class OutputSaver : IOutputSaver
             var intersectionData = intersectionsData[i];
             var values = algorithmPassages[intersectionData.IntersectionAlgorithm];
             values.intersectionsCount++;
-            values.Item2 += intersectionData.PassageCount;
-            values.Item3 += intersectionData.TotalPassageTime;
-            values.Item4 += intersectionData.IdealTotalPassageTime;
+            values.passageCount += intersectionData.PassageCount;
+            values.totalPassageTime += intersectionData.TotalPassageTime;
+            values.idealTotalPassageTime += intersectionData.IdealTotalPassageTime;
             values.unfinishedPassageCount += intersectionData.UnfinishedPassageCount;
             values.unfinishedTotalPassageTime += intersectionData.UnfinishedTotalPassageTime;
             // Tuples are values, so the modified copy must be stored back.
