@@ -561,7 +561,7 @@ public class ArtificialDriver : VehicleDriver
         // Tracks the fraction of this frame not yet used, so the state machine can pass through
         // several states within one step.
         float frameDeltaMultiplier = 1;
-        float targetSpeedFloat = controller.CurrentSpeed;
+        float plannedSpeed = controller.CurrentSpeed;
         while (true)
         {
             if (autonomousIntersectionState == AutonomousIntersectionState.WaitingBefore)
@@ -585,7 +585,7 @@ public class ArtificialDriver : VehicleDriver
             }
             else if (autonomousIntersectionState == AutonomousIntersectionState.ChangingSpeed)
             {
-                HandleSpeedDifference(targetSpeedFloat, targetSpeed, ref accelerationFactor, ref brakingFactor);
+                HandleSpeedDifference(plannedSpeed, targetSpeed, ref accelerationFactor, ref brakingFactor);
                 if (accelerationFactor > frameDeltaMultiplier)
                 {
                     accelerationFactor = frameDeltaMultiplier;
@@ -596,7 +596,7 @@ public class ArtificialDriver : VehicleDriver
                 }
                 // Works out the speed the plan expects at this point in the frame, without
                 // changing the real speed yet.
-                targetSpeedFloat += (accelerationFactor * controller.Acceleration - brakingFactor * controller.BrakeDeceleration) * Time.deltaTime;
+                plannedSpeed += (accelerationFactor * controller.Acceleration - brakingFactor * controller.BrakeDeceleration) * Time.deltaTime;
                 float minFactor = accelerationFactor > 0 ? accelerationFactor : brakingFactor;
                 // A factor below the remaining fraction means the target speed was reached partway
                 // through the frame, so the leftover time moves on to the wait after.
@@ -634,7 +634,7 @@ public class ArtificialDriver : VehicleDriver
 
         // The planned speed is turned back into factors for the controller. These can go above 1,
         // but VehicleController clamps them.
-        float speedDifference = targetSpeedFloat - controller.CurrentSpeed;
+        float speedDifference = plannedSpeed - controller.CurrentSpeed;
         if (Mathf.Abs(speedDifference) > 0.001f)
         {
             if (speedDifference > 0)

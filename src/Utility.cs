@@ -128,11 +128,11 @@ public static class Utility
 		float dz = lineSegmentEnd.z - lineSegmentStart.z;
 
 		// The *squared* radius of the circle. No point in squaring it when we also use squared values for various distances
-		float circleRadius = (circularArcStart - circleCenter).sqrMagnitude;
+		float squaredCircleRadius = (circularArcStart - circleCenter).sqrMagnitude;
 
 		float qDistanceSq = (dx * dx) + (dz * dz);
 		float b = 2 * (dx * (lineSegmentStart.x - circleCenter.x) + dz * (lineSegmentStart.z - circleCenter.z));
-		float qDet = (lineSegmentStart.x - circleCenter.x) * (lineSegmentStart.x - circleCenter.x) + (lineSegmentStart.z - circleCenter.z) * (lineSegmentStart.z - circleCenter.z) - circleRadius;
+		float qDet = (lineSegmentStart.x - circleCenter.x) * (lineSegmentStart.x - circleCenter.x) + (lineSegmentStart.z - circleCenter.z) * (lineSegmentStart.z - circleCenter.z) - squaredCircleRadius;
 		// This is the discriminant of the quadratic in t, where t = 0 is the segment start and t =
 		// 1 is its end.
 		float discrim = b * b - 4 * qDistanceSq * qDet;
@@ -160,13 +160,13 @@ public static class Utility
 		else
 		{
             // Two intersections
-            float tempSquare = Mathf.Sqrt(discrim);
+            float discriminantRoot = Mathf.Sqrt(discrim);
 
-			t = (-b + tempSquare) / (2 * qDistanceSq);
+			t = (-b + discriminantRoot) / (2 * qDistanceSq);
 
 			intersections.Add(new Vector3(lineSegmentStart.x + t * dx, circleHeight, lineSegmentStart.z + t * dz));
 			
-			t = (-b - tempSquare) / (2 * qDistanceSq);
+			t = (-b - discriminantRoot) / (2 * qDistanceSq);
 
 			intersections.Add(new Vector3(lineSegmentStart.x + t * dx, circleHeight, lineSegmentStart.z + t * dz));
 		}
