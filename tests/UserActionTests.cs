@@ -7,13 +7,13 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// One short test a job of the program, run as a user runs it.
+/// One short test for each thing a user does with the program, run as a user runs it.
 /// </summary>
-public class JobTests : SceneTest
+public class UserActionTests : SceneTest
 {
-    private readonly string folder = Path.Combine(Path.GetTempPath(), "JobTests");
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "UserActionTests");
 
-    public JobTests()
+    public UserActionTests()
     {
         if (Directory.Exists(folder))
         {
