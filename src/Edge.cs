@@ -75,9 +75,9 @@ public class Edge {
 			if (parts != null) {
 				this.parts = parts;
 			} else {
-				GameObject notYetMiddleGameObject = new GameObject();
+				GameObject middleGameObject = new GameObject();
 
-				Transform middle = notYetMiddleGameObject.transform;
+				Transform middle = middleGameObject.transform;
 				// The midpoint is parented to the source waypoint so it moves with it.
 				middle.parent = sourceTransform;
 				middle.position = (sourceTransform.position + targetTransform.position) / 2;
